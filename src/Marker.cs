@@ -10,14 +10,9 @@ namespace MarkerDetection
 {
     public class Marker
     {
-        // Each row of the 5x5 bits is one of these Hamming code words; bits 1 and 3 carry the data.
-        static readonly int[][] codeWords =
-        {
-            new int[] {1, 0, 0, 0, 0},
-            new int[] {1, 0, 1, 1, 1},
-            new int[] {0, 1, 0, 0, 1},
-            new int[] {0, 1, 1, 1, 0}
-        };
+        // Each row of the 5x5 bits is one of these Hamming code words, listed in the order of
+        // their data, bits 1 and 3.
+        static readonly string[] codeWords = { "10000", "10111", "01001", "01110" };
 
         public Marker(List<Vector2> points)
         {
@@ -50,7 +45,7 @@ namespace MarkerDetection
                 threshold += pixel;
             threshold /= markerImage.Data.Length;
 
-            var bits = new int[5, 5];
+            var bits = new char[5, 5];
             for (int row = 0; row < 7; row++)
             {
                 for (int col = 0; col < 7; col++)
@@ -65,27 +60,23 @@ namespace MarkerDetection
                     if (border && isWhite)
                         return -1;
                     if (!border)
-                        bits[row - 1, col - 1] = isWhite ? 1 : 0;
+                        bits[row - 1, col - 1] = isWhite ? '1' : '0';
                 }
             }
 
             for (rotations = 0; rotations < 4; rotations++)
             {
-                int id = 0;
-                for (int i = 0; i < 5; i++)
+                int id = 0, word = 0;
+                for (int i = 0; i < 5 && word >= 0; i++)
                 {
-                    if (!codeWords.Any(word => Enumerable.Range(0, 5).All(j => word[j] == bits[i, j])))
-                    {
-                        id = -1;
-                        break;
-                    }
-                    id = (id << 2) | (bits[i, 1] << 1) | bits[i, 3];
+                    word = Array.IndexOf(codeWords, new string(Enumerable.Range(0, 5).Select(j => bits[i, j]).ToArray()));
+                    id = id * 4 + word;
                 }
-                if (id != -1)
+                if (word >= 0)
                     return id;
 
                 // Turn the bits a quarter clockwise.
-                var turned = new int[5, 5];
+                var turned = new char[5, 5];
                 for (int i = 0; i < 5; i++)
                     for (int j = 0; j < 5; j++)
                         turned[i, j] = bits[4 - j, i];

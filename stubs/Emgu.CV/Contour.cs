@@ -1,5 +1,5 @@
-// Stand-in for Emgu CV's Contour<T>, which no registry here serves: a border as found by
-// Image.FindContours, with the measures that MarkerDetection calls. Its points are Points.
+// Stand-in for Emgu CV's Contour<T>, which no registry here serves: a border that
+// Image.FindContours found, with the members that MarkerDetection calls; T is Point.
 using System;
 using System.Linq;
 using System.Drawing;
@@ -13,16 +13,12 @@ namespace Emgu.CV
         {
         }
 
-        /// <summary>
-        /// The next contour of the same list, or null after the last.
-        /// </summary>
+        // The next contour of the list, or null.
         public Contour<T> HNext { get; internal set; }
 
         List<Point> Points { get { return (List<Point>)(object)this; } }
 
-        /// <summary>
-        /// Length of the closed curve, the last point joined back to the first.
-        /// </summary>
+        // Length of the closed curve.
         public double Perimeter
         {
             get
@@ -34,9 +30,7 @@ namespace Emgu.CV
             }
         }
 
-        /// <summary>
-        /// True when the closed polygon turns the same way at every corner.
-        /// </summary>
+        // True when the closed polygon turns the same way at every corner.
         public bool Convex
         {
             get
@@ -53,10 +47,8 @@ namespace Emgu.CV
             }
         }
 
-        /// <summary>
-        /// Douglas-Peucker on the closed curve: the curve is split at two points far apart and
-        /// each half keeps its farthest point until no point lies farther than epsilon.
-        /// </summary>
+        // Douglas-Peucker on the closed curve, split at two points far apart: each part keeps its
+        // farthest point until no point lies farther than epsilon.
         public Contour<T> ApproxPoly(double epsilon)
         {
             var keep = new bool[Count];

@@ -1,5 +1,4 @@
-// Stand-in for Emgu CV, which no registry here serves: the colour types and the enum values that
-// MarkerDetection names, written from its calls.
+// Stand-in for Emgu CV, which no registry here serves: the colour types and enum values called.
 namespace Emgu.CV.Structure
 {
     public interface IColor

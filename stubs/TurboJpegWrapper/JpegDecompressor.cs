@@ -16,13 +16,6 @@ namespace TurboJpegWrapper
     {
         const string library = "libturbojpeg.so.0";
 
-        [StructLayout(LayoutKind.Sequential)]
-        struct ScalingFactor
-        {
-            public int Num;
-            public int Denom;
-        }
-
         [DllImport(library)]
         static extern IntPtr tjInitDecompress();
 
@@ -34,9 +27,6 @@ namespace TurboJpegWrapper
 
         [DllImport(library)]
         static extern int tjDecompress2(IntPtr handle, IntPtr jpegBuf, UIntPtr jpegSize, byte[] dstBuf, int width, int pitch, int height, int pixelFormat, int flags);
-
-        [DllImport(library)]
-        static extern IntPtr tjGetErrorStr2(IntPtr handle);
 
         [DllImport(library)]
         static extern int tjDestroy(IntPtr handle);
@@ -52,21 +42,22 @@ namespace TurboJpegWrapper
             try
             {
                 int width, height, subsampling, colorspace, count;
-                Check(handle, tjDecompressHeader3(handle, jpegBuf, (UIntPtr)jpegBufSize, out width, out height, out subsampling, out colorspace));
+                Check(tjDecompressHeader3(handle, jpegBuf, (UIntPtr)jpegBufSize, out width, out height, out subsampling, out colorspace));
                 IntPtr factors = tjGetScalingFactors(out count);
                 // The library lists its factors from the largest (2/1) down to the smallest (1/8).
                 int scaledWidth = 0, scaledHeight = 0;
                 for (int i = 0; i < count; i++)
                 {
-                    var factor = (ScalingFactor)Marshal.PtrToStructure(factors + i * Marshal.SizeOf(typeof(ScalingFactor)), typeof(ScalingFactor));
-                    scaledWidth = (width * factor.Num + factor.Denom - 1) / factor.Denom;
-                    scaledHeight = (height * factor.Num + factor.Denom - 1) / factor.Denom;
-                    if (factor.Num <= factor.Denom && scaledWidth <= size && scaledHeight <= size)
+                    // Each factor is two ints, num and denom.
+                    int num = Marshal.ReadInt32(factors, 8 * i), denom = Marshal.ReadInt32(factors, 8 * i + 4);
+                    scaledWidth = (width * num + denom - 1) / denom;
+                    scaledHeight = (height * num + denom - 1) / denom;
+                    if (num <= denom && scaledWidth <= size && scaledHeight <= size)
                         break;
                 }
                 var image = new Image<Gray, byte>(scaledWidth, scaledHeight);
                 var pixels = new byte[scaledWidth * scaledHeight];
-                Check(handle, tjDecompress2(handle, jpegBuf, (UIntPtr)jpegBufSize, pixels, scaledWidth, 0, scaledHeight, (int)pixelFormat, (int)flags));
+                Check(tjDecompress2(handle, jpegBuf, (UIntPtr)jpegBufSize, pixels, scaledWidth, 0, scaledHeight, (int)pixelFormat, (int)flags));
                 Buffer.BlockCopy(pixels, 0, image.Data, 0, pixels.Length);
                 return image;
             }
@@ -76,10 +67,10 @@ namespace TurboJpegWrapper
             }
         }
 
-        static void Check(IntPtr handle, int status)
+        static void Check(int status)
         {
             if (status != 0)
-                throw new InvalidOperationException(Marshal.PtrToStringAnsi(tjGetErrorStr2(handle)));
+                throw new InvalidOperationException("libjpeg-turbo could not decode the image.");
         }
     }
 }
