@@ -90,7 +90,8 @@ public class MarkerDetectorTests
     [Fact]
     public void FindsMarkersInFiles()
     {
-        Assert.Equal("1000,5", Ids(MarkerDetector.FindMarkers(Save(TwoMarkers(), ImageFormat.Png), 0, false)));
+        // Cells of 4 px, too small to read at half size.
+        Assert.Equal("1000,5", Ids(MarkerDetector.FindMarkers(Save(new Bitmap(TwoMarkers(), 160, 120), ImageFormat.Png), 0, false)));
         // The JPEG is decoded at 5/8 to fit 256 px; the PNG, no JPEG, is read at full size.
         var jpeg = MarkerDetector.FindMarkers(Save(TwoMarkers(), ImageFormat.Jpeg), 1, false);
         Assert.Equal("1000,5", Ids(jpeg));
@@ -126,7 +127,7 @@ public class MarkerDetectorTests
     [Fact]
     public void IgnoresWhatIsNoMarker()
     {
-        var frame = new Image<Gray, byte>(Page(g => { g.FillRectangle(Brushes.Black, 20, 20, 70, 70); DrawMarker(g, 0, 200, 100, 0, "11000"); }));
+        var frame = new Image<Gray, byte>(Page(g => { g.FillRectangle(Brushes.Black, 20, 20, 70, 70); DrawMarker(g, 0, 200, 100, 0, "11000"); DrawMarker(g, 5, 300, 200); g.FillRectangle(Brushes.White, 330, 200, 10, 10); }));
         Assert.Empty(MarkerDetector.FindMarkers(frame, false));
         string notAnImage = Path.GetTempFileName();
         File.WriteAllText(notAnImage, "no image");
@@ -143,7 +144,7 @@ public class MarkerDetectorTests
         using (var thumbnail = Thumbnail.GetThumbnailImage(Save(new Bitmap(4000, 3000), ImageFormat.Png), new Size(512, 512)))
             Assert.Equal(new Size(512, 384), thumbnail.Size);
         Assert.Equal(new Size(256, 512), Thumbnail.AdaptProportionalSize(new Size(512, 512), new Size(1000, 2000)));
-        Assert.Equal(new Size(100, 50), Thumbnail.AdaptProportionalSize(new Size(512, 512), new Size(100, 50)));
+        Assert.Equal(new Size(50, 100), Thumbnail.AdaptProportionalSize(new Size(512, 512), new Size(50, 100)));
         Assert.Equal(Size.Empty, Thumbnail.AdaptProportionalSize(new Size(0, 512), new Size(100, 50)));
     }
 
