@@ -16,9 +16,9 @@ public class MarkerDetectorTests
     static readonly string[] codeWords = { "10000", "10111", "01001", "01110" };
 
     // A white page with what draw puts on it.
-    static Bitmap Page(Action<Graphics> draw, int width = 400, int height = 300)
+    static Bitmap Page(Action<Graphics> draw)
     {
-        var bmp = new Bitmap(width, height);
+        var bmp = new Bitmap(400, 300);
         using (var g = Graphics.FromImage(bmp))
         {
             g.Clear(Color.White);
