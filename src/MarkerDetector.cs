@@ -52,10 +52,13 @@ namespace MarkerDetection
             // barcodes and 37 px for grid markers.
             int minPerimeter = (barcode)? grayscaleImage.Width/15 : grayscaleImage.Width/40;
             var allContours = FindContours(thresholdedImg, minPerimeter);
+            thresholdedImg.Dispose();
          
             var filteredCandidates = FindCandidates(allContours);
 
             var detectedMarkers = RecognizeMarkers(grayscaleImage, filteredCandidates, barcode, stopOnFirst);
+            if (frame.NumberOfChannels != 1)
+                grayscaleImage.Dispose();
             return detectedMarkers;
         }
 
@@ -267,9 +270,9 @@ namespace MarkerDetection
             {
                 var p1len = System.Drawing.Vector2.Perimeter(candidates[pair.Item1].Points);
                 var p2len = System.Drawing.Vector2.Perimeter(candidates[pair.Item2].Points);
-                // The smaller of a near pair is dropped. When the perimeters are equal, Item1 is
-                // removed, and since both orders occur, both of an equal pair are removed.
-                int indexToRemove = (p1len > p2len)? pair.Item2 : pair.Item1;
+                // The smaller of a near pair is dropped. When the perimeters are equal, the later
+                // candidate is removed in both orders, so one of the pair stays.
+                int indexToRemove = (p1len > p2len || (p1len == p2len && pair.Item1 < pair.Item2))? pair.Item2 : pair.Item1;
                 IsDeleted[indexToRemove] = true;
             }
             var filteredCandidates = new List<Marker>();
@@ -307,10 +310,12 @@ namespace MarkerDetection
                             Emgu.CV.CvEnum.INTER.CV_INTER_LANCZOS4, 
                             Emgu.CV.CvEnum.WARP.CV_WARP_DEFAULT, 
                             new Gray(0));                
+                homography.Dispose();
 
                 if (barcode)
                 {
                     var zxResults = reader.Decode(canonicalMarkerBitmap.Bitmap);
+                    canonicalMarkerBitmap.Dispose();
                     if (zxResults != null)
                     {
                         // Candidates that decode to an id already found are skipped, so the first
@@ -329,6 +334,7 @@ namespace MarkerDetection
                 {
                     int rotations;
                     int markerId = Marker.GetMarkerId(canonicalMarkerBitmap, out rotations);
+                    canonicalMarkerBitmap.Dispose();
                     if (markerId != -1)
                     {
                         marker.Id = markerId.ToString();

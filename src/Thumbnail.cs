@@ -41,8 +41,8 @@ namespace MarkerDetection
                 using (var img = Image.FromStream(fs, true, false)) {
                     // adapt size to max. possible size
                     Size sz = AdaptProportionalSize(szMax, img.Size);
-                    // get the thumbnail
-                    return (Bitmap)img.GetThumbnailImage(sz.Width, sz.Height, null, IntPtr.Zero);
+                    // scale the full image, not an embedded preview that may be smaller
+                    return new Bitmap(img, sz);
                 }
             }
         }
