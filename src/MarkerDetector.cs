@@ -75,9 +75,9 @@ namespace MarkerDetection
                 try {
                     using (var img = new Image<Gray, byte>(fileName))
                     using (var imgPyrDown = img.PyrDown()) {
-                        result = FindMarkers((Emgu.CV.IImage)imgPyrDown, barcode, stopOnFirst);                    
+                        result = FindMarkers(imgPyrDown, barcode, stopOnFirst);                    
                         if (result.Count == 0) {
-                            result = FindMarkers((Emgu.CV.IImage)img, barcode, stopOnFirst);
+                            result = FindMarkers(img, barcode, stopOnFirst);
                         }
                     }
                 }
@@ -208,7 +208,7 @@ namespace MarkerDetection
                 for (int i = 0; i < 4; i++)
                 {
                     var diff = new PointF(approxPoints[i].X - approxPoints[(i + 1) % 4].X,
-                        (float)(approxPoints[i].Y - approxPoints[(i + 1) % 4].Y));
+                        approxPoints[i].Y - approxPoints[(i + 1) % 4].Y);
                     // L holds the squared length, so minContourLengthAllowed = 100 means the
                     // shortest side must be at least 10 px.
                     float L = diff.X * diff.X + diff.Y * diff.Y;

@@ -15,20 +15,20 @@ namespace MarkerDetection
                 return Size.Empty;
             int nNewWidth;
             int nNewHeight;
-            double dMaxRatio = (double)szMax.Width / (double)szMax.Height;
-            double dRealRatio = (double)szReal.Width / (double)szReal.Height;
+            double dMaxRatio = (double)szMax.Width / szMax.Height;
+            double dRealRatio = (double)szReal.Width / szReal.Height;
 
             // A wider image is limited by width, otherwise by height. For example, with max
             // 512x512 and real 4000x3000 the ratio is 1.333, giving 512x384.
             if (dMaxRatio < dRealRatio)
             {
                 nNewWidth = Math.Min(szMax.Width, szReal.Width);
-                nNewHeight = (int)Math.Round((double)nNewWidth / dRealRatio);
+                nNewHeight = (int)Math.Round(nNewWidth / dRealRatio);
             }
             else
             {
                 nNewHeight = Math.Min(szMax.Height, szReal.Height);
-                nNewWidth = (int)Math.Round((double)nNewHeight * dRealRatio);
+                nNewWidth = (int)Math.Round(nNewHeight * dRealRatio);
             }
             return new Size(nNewWidth, nNewHeight);
         }
