@@ -81,9 +81,7 @@ namespace MarkerDetection
                         }
                     }
                 }
-                #pragma warning disable 0168
-                catch (Exception exc)
-                #pragma warning restore 0168
+                catch
                 {
                 }
             }
@@ -114,8 +112,7 @@ namespace MarkerDetection
                             // native decoder reads it.
                             fixed (byte* ptr = ms.GetBuffer())
                             {
-                                var buf = (IntPtr)ptr;
-                                using (var img = jpegDecompressor.Decompress(buf, (ulong)ms.Length, TJPixelFormats.TJPF_GRAY, TJFlags.FASTDCT,
+                                using (var img = jpegDecompressor.Decompress((IntPtr)ptr, (ulong)ms.Length, TJPixelFormats.TJPF_GRAY, TJFlags.FASTDCT,
                                     (useThumbnail==1) ? 256:512))
                                 {
                                     result = MarkerDetector.FindMarkers(img, barcode, stopOnFirst);
@@ -358,8 +355,7 @@ namespace MarkerDetection
         /// </summary>
         public static int MathMod(int a, int b)
         {
-            var m = ((a % b) + b) % b;
-            return m;
+            return ((a % b) + b) % b;
         }
 
         /// <summary>
