@@ -206,10 +206,10 @@ namespace MarkerDetection
                 {
                     var diff = new PointF(approxPoints[i].X - approxPoints[(i + 1) % 4].X,
                         approxPoints[i].Y - approxPoints[(i + 1) % 4].Y);
-                    // L holds the squared length, so minContourLengthAllowed = 100 means the
+                    // The length is squared, so minContourLengthAllowed = 100 means the
                     // shortest side must be at least 10 px.
-                    float L = diff.X * diff.X + diff.Y * diff.Y;
-                    minContourLength = Math.Min(minContourLength, L);
+                    float lengthSquared = diff.X * diff.X + diff.Y * diff.Y;
+                    minContourLength = Math.Min(minContourLength, lengthSquared);
                 }
                 // Squared length of the shortest side must reach the minimum
                 if (minContourLength < minContourLengthAllowed)
@@ -262,7 +262,7 @@ namespace MarkerDetection
                 }
             }
             // Mark smallest of them
-            bool[] IsDeleted = new bool[candidates.Count];
+            bool[] isDeleted = new bool[candidates.Count];
             foreach (Tuple<int, int> pair in tooNearCandidates)
             {
                 var p1len = System.Drawing.Vector2.Perimeter(candidates[pair.Item1].Points);
@@ -270,11 +270,11 @@ namespace MarkerDetection
                 // The smaller of a near pair is dropped. When the perimeters are equal, the later
                 // candidate is removed in both orders, so one of the pair stays.
                 int indexToRemove = (p1len > p2len || (p1len == p2len && pair.Item1 < pair.Item2))? pair.Item2 : pair.Item1;
-                IsDeleted[indexToRemove] = true;
+                isDeleted[indexToRemove] = true;
             }
             var filteredCandidates = new List<Marker>();
             for (int i = 0; i < candidates.Count; i++)
-                if (!IsDeleted[i])
+                if (!isDeleted[i])
                     filteredCandidates.Add(candidates[i]);
             
             return filteredCandidates;
